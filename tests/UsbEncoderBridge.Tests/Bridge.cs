@@ -1,0 +1,94 @@
+using System.Diagnostics;
+using System.Text;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace UsbEncoderBridgeAPI.Tests
+{
+    // The built program, started as the README starts it, in a content root of its own whose
+    // appsettings.json points StandaloneBase at the tests' own server on port 5081
+    internal sealed class Bridge : IDisposable
+    {
+        public static readonly string ProgramPath = Path.Combine(AppContext.BaseDirectory, "UsbEncoderBridge");
+        public readonly string ContentRoot = Directory.CreateTempSubdirectory("bridge").FullName;
+        private readonly StringBuilder output = new StringBuilder();
+        private Process process;
+
+        public Bridge(string authToken = "test-token", string passcode = "front-desk")
+        {
+            File.WriteAllText(Path.Combine(ContentRoot, "appsettings.json"), "{\"StandaloneBase\": \"http://localhost:5081\"}");
+            File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "Runtime", "Config.json"),
+                $"{{\"PcName\": \"TEST\", \"AuthToken\": \"{authToken}\", \"Passcode\": \"{passcode}\"}}");
+        }
+
+        // The program's output, once it holds text or after 30 seconds
+        public async Task<string> OutputAsync(string text)
+        {
+            for (var tries = 0; tries < 300; tries++)
+            {
+                lock (output)
+                {
+                    if (output.ToString().Contains(text))
+                        break;
+                }
+                await Task.Delay(100);
+            }
+            lock (output) return output.ToString();
+        }
+
+        public static Process Run(string fileName, string arguments, string workingDirectory, Action<string> onLine)
+        {
+            var psi = new ProcessStartInfo
+            {
+                FileName = fileName,
+                Arguments = arguments,
+                WorkingDirectory = workingDirectory,
+                RedirectStandardOutput = true,
+                UseShellExecute = false
+            };
+            var p = Process.Start(psi);
+            p.OutputDataReceived += (_, e) => { if (e.Data != null) onLine(e.Data); };
+            p.BeginOutputReadLine();
+            return p;
+        }
+
+        public Process Start(string arguments = "")
+        {
+            process = Run(ProgramPath, arguments, ContentRoot, line => { lock (output) output.AppendLine(line); });
+            return process;
+        }
+
+        // Starts the program and waits until it answers on port 5050
+        public async Task StartServingAsync()
+        {
+            Start();
+            using var http = new HttpClient();
+            for (var tries = 0; ; tries++)
+            {
+                try
+                {
+                    await http.GetAsync("http://localhost:5050/");
+                    return;
+                }
+                catch (HttpRequestException) when (tries < 150)
+                {
+                    await Task.Delay(200);
+                }
+            }
+        }
+
+        public static async Task<string> PostAsync(string path, string json = "")
+        {
+            using var http = new HttpClient();
+            var res = await http.PostAsync("http://localhost:5050" + path, new StringContent(json, Encoding.UTF8, "application/json"));
+            return await res.Content.ReadAsStringAsync();
+        }
+
+        public void Dispose()
+        {
+            process?.Kill(entireProcessTree: true);
+            process?.WaitForExit();
+            Directory.Delete(ContentRoot, true);
+        }
+    }
+}
