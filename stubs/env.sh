@@ -3,6 +3,8 @@
 # PATH and LD_LIBRARY_PATH, starts the VPS stand-in, and at exit ends every process that the run started.
 set -m
 stubs=$(cd "$(dirname "$0")" && pwd)
+gcc -shared -fPIC -Wall -o "$stubs/bin/Runtime\\proRFL.dll.so" "$stubs/proRFL.c" || exit 1
+export PRORFL_ENCODER="${PRORFL_ENCODER:-$stubs/encoder}"
 export PATH="$stubs/bin:$PATH" LD_LIBRARY_PATH="$stubs/bin${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
 
 groups=()

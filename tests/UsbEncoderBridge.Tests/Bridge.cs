@@ -58,10 +58,9 @@ namespace UsbEncoderBridgeAPI.Tests
             return process;
         }
 
-        // Starts the program and waits until it answers on port 5050
-        public async Task StartServingAsync()
+        // Waits until the program answers on port 5050
+        public static async Task ServingAsync()
         {
-            Start();
             using var http = new HttpClient();
             for (var tries = 0; ; tries++)
             {
