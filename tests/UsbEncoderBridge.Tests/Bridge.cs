@@ -1,5 +1,8 @@
 using System.Diagnostics;
 using System.Text;
+using System.Threading.Channels;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.Logging;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -88,6 +91,36 @@ namespace UsbEncoderBridgeAPI.Tests
             process?.Kill(entireProcessTree: true);
             process?.WaitForExit();
             Directory.Delete(ContentRoot, true);
+        }
+    }
+
+    public record Registration(string Url, string Passcode);
+
+    // The tests' own QUASAREN server on port 5081: hands on each tunnel registered with it
+    internal sealed class Server : IAsyncDisposable
+    {
+        private readonly Channel<Registration> registrations = Channel.CreateUnbounded<Registration>();
+        private readonly WebApplication app;
+
+        public Server()
+        {
+            var builder = WebApplication.CreateBuilder();
+            builder.Logging.ClearProviders();
+            app = builder.Build();
+            app.Urls.Add("http://localhost:5081");
+            app.MapPost("/StandaloneAPI/RegisterTunnel/", (string passcode, Registration registration) =>
+                registrations.Writer.TryWrite(registration with { Passcode = passcode == registration.Passcode ? passcode : "(differs from the query's)" }));
+            app.StartAsync().Wait();
+        }
+
+        public async Task<Registration> NextAsync()
+        {
+            return await registrations.Reader.ReadAsync().AsTask().WaitAsync(TimeSpan.FromSeconds(30));
+        }
+
+        public ValueTask DisposeAsync()
+        {
+            return app.DisposeAsync();
         }
     }
 }

@@ -4,6 +4,8 @@ namespace UsbEncoderBridgeAPI.Tests
 {
     public class ProgramTests
     {
+        private const string NgrokUrl = @"^https://\w+\.ngrok-free\.app$";
+
         [Fact]
         public async Task StartTakesItsPortAndServesTheCardRoutes()
         {
@@ -24,6 +26,46 @@ namespace UsbEncoderBridgeAPI.Tests
             Assert.Equal("0", await Bridge.PostAsync("/api/writecard",
                 $"{{\"cardId\": \"{ProUSBTests.CardId}\", \"checkIn\": \"{DateTime.Now:s}\", \"checkOut\": \"{checkOut:s}\"}}"));
             Assert.Contains(checkOut.ToString("yyMMddHHmm"), File.ReadAllText(ProUSBTests.CardFile));
+        }
+    
+        [Fact]
+        public async Task StartRegistersItsNgrokTunnelWithTheServer()
+        {
+            await using var server = new Server();
+            using var bridge = new Bridge(passcode: "desk-7");
+
+            bridge.Start();
+
+            var registration = await server.NextAsync();
+            Assert.Matches(NgrokUrl, registration.Url);
+            Assert.Equal("desk-7", registration.Passcode);
+        }
+
+        [Fact]
+        public async Task StartWhileAnAgentRunsReplacesItsTunnels()
+        {
+            await using var server = new Server();
+            var started = new TaskCompletionSource<string>();
+            using var agent = Bridge.Run("ngrok", "http 5050 --authtoken x --log stdout", "/", line => started.TrySetResult(line));
+            try
+            {
+                var firstTunnel = await started.Task.WaitAsync(TimeSpan.FromSeconds(10));
+                using var bridge = new Bridge();
+
+                bridge.Start();
+
+                var registration = await server.NextAsync();
+                Assert.Matches(NgrokUrl, registration.Url);
+                Assert.DoesNotContain(registration.Url, firstTunnel);
+                using var http = new HttpClient();
+                var tunnels = await http.GetStringAsync("http://127.0.0.1:4040/api/tunnels");
+                Assert.DoesNotContain("command_line", tunnels);
+                Assert.Contains(registration.Url, tunnels);
+            }
+            finally
+            {
+                agent.Kill();
+            }
         }
     }
 }
