@@ -83,9 +83,9 @@ namespace UsbEncoderBridgeAPI.Helper
                 // ---------------------------------------------------------
                 // Detect Cloudflare-generated HTTPS URL
                 // ---------------------------------------------------------
-                while (!process.StandardOutput.EndOfStream)
+                while (!process.StandardError.EndOfStream)
                 {
-                    var line = await process.StandardOutput.ReadLineAsync();
+                    var line = await process.StandardError.ReadLineAsync();
                     if (line == null) break;
 
                     Console.WriteLine(line);

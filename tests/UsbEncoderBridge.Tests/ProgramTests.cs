@@ -27,7 +27,7 @@ namespace UsbEncoderBridgeAPI.Tests
                 $"{{\"cardId\": \"{ProUSBTests.CardId}\", \"checkIn\": \"{DateTime.Now:s}\", \"checkOut\": \"{checkOut:s}\"}}"));
             Assert.Contains(checkOut.ToString("yyMMddHHmm"), File.ReadAllText(ProUSBTests.CardFile));
         }
-    
+
         [Fact]
         public async Task StartRegistersItsNgrokTunnelWithTheServer()
         {
@@ -66,6 +66,23 @@ namespace UsbEncoderBridgeAPI.Tests
             {
                 agent.Kill();
             }
+        }
+
+        [Fact]
+        public async Task StartWithoutAuthTokenRegistersACloudflareTunnelInstead()
+        {
+            await using var server = new Server();
+            using var bridge = new Bridge(authToken: "");
+            File.WriteAllText(Path.Combine(bridge.ContentRoot, "passcode.txt"), "desk-9\n");
+            File.CreateSymbolicLink(Path.Combine(bridge.ContentRoot, @"Runtime\cloudflared.exe"),
+                Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/cloudflared")));
+
+            bridge.Start();
+
+            var registration = await server.NextAsync();
+            Assert.Matches(@"^https://[\w-]+\.trycloudflare\.com$", registration.Url);
+            Assert.Equal("desk-9", registration.Passcode);
+            Assert.DoesNotContain("Starting ngrok", await bridge.OutputAsync("URL sent to VPS."));
         }
     }
 }

@@ -90,7 +90,10 @@ public class Program
         {
             try
             {
-                await HelperFunctions.StartNgrokAsync(5050, authToken, passcode);
+                if (string.IsNullOrEmpty(authToken))
+                    await HelperFunctionCloudFlared.StartCloudflaredAsync(5050);
+                else
+                    await HelperFunctions.StartNgrokAsync(5050, authToken, passcode);
             }
             catch (Exception ex)
             {
