@@ -84,5 +84,37 @@ namespace UsbEncoderBridgeAPI.Tests
             Assert.Equal("desk-9", registration.Passcode);
             Assert.DoesNotContain("Starting ngrok", await bridge.OutputAsync("URL sent to VPS."));
         }
+    
+        [Fact]
+        public async Task InstallCreatesAndStartsTheServiceOnce()
+        {
+            using var bridge = new Bridge();
+            var service = Path.Combine(bridge.ContentRoot, "UsbEncoderBridge");
+            Environment.SetEnvironmentVariable("SC_SERVICES", bridge.ContentRoot);
+
+            Assert.True(bridge.Start("--install").WaitForExit(30000));
+
+            using var running = Process.GetProcessById(int.Parse(File.ReadAllText(Path.Combine(service, "pid"))));
+            try
+            {
+                var installed = await bridge.OutputAsync("Service started.");
+                Assert.Contains("Service does not exist. Creating service...", installed);
+                Assert.Contains("Service created successfully.", installed);
+                Assert.Equal(Bridge.ProgramPath + "\n", File.ReadAllText(Path.Combine(service, "binPath")));
+                Assert.Equal("Runs Usb Encoder Bridge API in background\n", File.ReadAllText(Path.Combine(service, "description")));
+                Assert.False(running.HasExited);
+
+                Assert.True(bridge.Start("--install").WaitForExit(30000));
+
+                var again = await bridge.OutputAsync("StartService FAILED 1056");
+                Assert.Contains("Service already exists.", again);
+                Assert.Contains("StartService FAILED 1056", again);
+            }
+            finally
+            {
+                running.Kill(entireProcessTree: true);
+                Environment.SetEnvironmentVariable("SC_SERVICES", null);
+            }
+        }
     }
 }

@@ -7,8 +7,14 @@ public class Program
 {
     static void Main(string[] args)
     {
+        if (args.Contains("--install"))
+        {
+            StartService();
+            return;
+        }
 
         var builder = WebApplication.CreateBuilder(args);
+        builder.Host.UseWindowsService();
 
         // Listen on 0.0.0.0 so service can access localhost
         builder.WebHost.UseUrls("http://0.0.0.0:5050");
