@@ -8,8 +8,8 @@ using Microsoft.Extensions.Logging;
 
 namespace UsbEncoderBridgeAPI.Tests
 {
-    // The built program, started as the README starts it, in a content root of its own whose
-    // appsettings.json points StandaloneBase at the tests' own server on port 5081
+    // The built program, run from the tests' output folder with the Runtime/Config.json that a test gives
+    // it, in a content root of its own whose appsettings.json points StandaloneBase at the tests' server
     internal sealed class Bridge : IDisposable
     {
         public static readonly string ProgramPath = Path.Combine(AppContext.BaseDirectory, "UsbEncoderBridge");

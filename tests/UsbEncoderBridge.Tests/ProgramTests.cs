@@ -84,7 +84,7 @@ namespace UsbEncoderBridgeAPI.Tests
             Assert.Equal("desk-9", registration.Passcode);
             Assert.DoesNotContain("Starting ngrok", await bridge.OutputAsync("URL sent to VPS."));
         }
-    
+
         [Fact]
         public async Task InstallCreatesAndStartsTheServiceOnce()
         {
