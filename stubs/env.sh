@@ -11,7 +11,7 @@ groups=()
 trap 'kill -- "${groups[@]}" 2>/dev/null' EXIT
 trap exit INT TERM
 listening() { (exec 3<>"/dev/tcp/127.0.0.1/$1") 2>/dev/null; }
-if [ -x "$stubs/vps" ] && ! listening 5080; then
+if ! listening 5080; then
     "$stubs/vps" & groups+=(-$!)
     for i in {1..50}; do listening 5080 && break; sleep 0.1; done
 fi
