@@ -1,6 +1,8 @@
 /* Stand-in for the ProUSB encoder's proRFL.dll (see README): only the functions ProUSB calls.
    The encoder is the folder named by PRORFL_ENCODER, plugged in when it exists. A card lies on it when
-   the folder holds a file "card": its first line is the card's T5557 id, its second the data last written. */
+   the folder holds a file "card": its first line is the card's T5557 id, its second the data last written;
+   a read-only file is a write-protected card. Like the USB device, it opens once: initializeUSB fails until
+   CloseUSB. */
 #include <stdio.h>
 #include <string.h>
 #include <stdlib.h>
@@ -8,6 +10,7 @@
 
 static char path[4096];
 static char id[64], data[256];
+static int opened;
 
 /* Reads the card on the encoder into id and data; not 0 when there is none. */
 static int load_card(void)
@@ -26,11 +29,15 @@ int initializeUSB(unsigned char d12)
 {
     struct stat st;
     const char *encoder = getenv("PRORFL_ENCODER");
-    return !(encoder && stat(encoder, &st) == 0 && S_ISDIR(st.st_mode));
+    if (opened || !(encoder && stat(encoder, &st) == 0 && S_ISDIR(st.st_mode)))
+        return 1;
+    opened = 1;
+    return 0;
 }
 
 void CloseUSB(unsigned char d12)
 {
+    opened = 0;
 }
 
 int Buzzer(unsigned char d12, unsigned char t)
@@ -58,10 +65,11 @@ int ReadCardID_T5557(unsigned char d12, char *buffData)
 int GuestCard(unsigned char d12, int dlsCoID, unsigned char CardNo, unsigned char dai, unsigned char LLock,
               unsigned char pdoors, const char *BDate, const char *EDate, const char *LockNo, char *cardHexStr)
 {
+    struct stat st;
     if (load_card())
         return 1;
     sprintf(cardHexStr, "551%02X%02X%02X%02X%.10s%.10s%.8s", CardNo, dai, LLock, pdoors, BDate, EDate, LockNo);
-    FILE *f = fopen(path, "w");
+    FILE *f = stat(path, &st) == 0 && (st.st_mode & S_IWUSR) ? fopen(path, "w") : NULL;
     if (!f)
         return 2;
     fprintf(f, "%s\n%s\n", id, cardHexStr);

@@ -18,17 +18,11 @@ namespace UsbEncoderBridgeAPI.Helper
             WebHostEnvironment = env;
         }
 
-        public static async Task StartCloudflaredAsync(int port)
+        public static async Task StartCloudflaredAsync(int port, string passcode)
         {
             try
             {
                 Console.WriteLine("Cloudflared path: " + CloudflaredPath);
-                // ---------------------------------------------------------
-                // Load passcode
-                // ---------------------------------------------------------
-                string passcode = File.Exists("passcode.txt")
-                    ? File.ReadAllText("passcode.txt").Trim()
-                    : "";
 
                 // ---------------------------------------------------------
                 // Download cloudflared (if not present)
@@ -100,6 +94,10 @@ namespace UsbEncoderBridgeAPI.Helper
                         break;
                     }
                 }
+
+                // Keep draining the tunnel's output, so that it never blocks on a full pipe
+                _ = process.StandardError.BaseStream.CopyToAsync(Stream.Null);
+                _ = process.StandardOutput.BaseStream.CopyToAsync(Stream.Null);
 
                 if (publicUrl == null)
                 {

@@ -50,6 +50,9 @@ namespace UsbEncoderBridgeAPI.Helper
                     publicUrl = match.Groups[1].Value;
             }
 
+            // Keep draining ngrok's log, so that it never blocks on a full pipe
+            _ = process.StandardOutput.BaseStream.CopyToAsync(Stream.Null);
+
             Console.WriteLine("🌍 ngrok Tunnel URL: " + publicUrl);
             await HelperFunctionCloudFlared.NotifyServerAsync(publicUrl, passcode);
         }

@@ -26,6 +26,15 @@ namespace UsbEncoderBridgeAPI.Tests
         }
 
         [Fact]
+        public void WriteGuestCardFailsOnAWriteProtectedCard()
+        {
+            LayCard(CardId);
+            File.SetAttributes(CardFile, FileAttributes.ReadOnly);
+
+            Assert.Equal(-5, ProUSB.WriteGuestCard(CardId, DateTime.Now, DateTime.Now.AddDays(1)));
+        }
+
+        [Fact]
         public void WriteGuestCardRefusesACheckoutAlreadyPast()
         {
             LayCard(CardId);
@@ -49,6 +58,8 @@ namespace UsbEncoderBridgeAPI.Tests
 
             Assert.Equal(-2, ProUSB.WriteGuestCard(CardId, DateTime.Now, DateTime.Now.AddDays(1)));
             Assert.Equal("-2", ProUSB.AssignRoomToCard());
+            LayCard(CardId);
+            Assert.Equal(CardId, ProUSB.AssignRoomToCard());
         }
 
         [Fact]
@@ -58,6 +69,7 @@ namespace UsbEncoderBridgeAPI.Tests
 
             Assert.Equal(-4, ProUSB.WriteGuestCard(CardId, DateTime.Now, DateTime.Now.AddDays(1)));
             Assert.Equal("0BADC0DE\n", File.ReadAllText(CardFile));
+            Assert.Equal("0BADC0DE", ProUSB.AssignRoomToCard());
         }
 
         [Fact]

@@ -72,8 +72,7 @@ namespace UsbEncoderBridgeAPI.Tests
         public async Task StartWithoutAuthTokenRegistersACloudflareTunnelInstead()
         {
             await using var server = new Server();
-            using var bridge = new Bridge(authToken: "");
-            File.WriteAllText(Path.Combine(bridge.ContentRoot, "passcode.txt"), "desk-9\n");
+            using var bridge = new Bridge(authToken: "", passcode: "desk-9");
             File.CreateSymbolicLink(Path.Combine(bridge.ContentRoot, @"Runtime\cloudflared.exe"),
                 Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/cloudflared")));
 

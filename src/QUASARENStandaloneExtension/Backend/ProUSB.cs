@@ -50,12 +50,16 @@ internal class ProUSB
 
         int CardDetectStatus = CheckifCardisPlaced();
         if (CardDetectStatus != 0)
+        {
+            CloseUSB(USB_TYPE);
             return CardDetectStatus;
+        }
 
         var detectedID = ReadCardID();
         if (detectedID != cardId)
         {
             Console.WriteLine("An attempt to issue the card incorrectly has been blocked.");
+            CloseUSB(USB_TYPE);
             return -4;
         }
 
@@ -84,6 +88,7 @@ internal class ProUSB
             else
             {
                 Console.WriteLine("Failed to issue guest card. Error: " + result);
+                return -5;
             }
         }
         finally
@@ -105,7 +110,10 @@ internal class ProUSB
 
         int CardDetectStatus = CheckifCardisPlaced();
         if (CardDetectStatus != 0)
+        {
+            CloseUSB(USB_TYPE);
             return CardDetectStatus.ToString();
+        }
 
         try
         {

@@ -97,7 +97,7 @@ public class Program
             try
             {
                 if (string.IsNullOrEmpty(authToken))
-                    await HelperFunctionCloudFlared.StartCloudflaredAsync(5050);
+                    await HelperFunctionCloudFlared.StartCloudflaredAsync(5050, passcode);
                 else
                     await HelperFunctions.StartNgrokAsync(5050, authToken, passcode);
             }
@@ -185,7 +185,7 @@ public class Program
                 Console.WriteLine("Service does not exist. Creating service...");
 
                 // 3. Create/install service
-                RunSc($"create {"UsbEncoderBridge"} binPath=\"{exePath}\" start=auto");
+                RunSc($"create {"UsbEncoderBridge"} binPath= \"{exePath}\" start= auto");
 
                 // 4. Set service description
                 RunSc($"description {"UsbEncoderBridge"} \"Runs Usb Encoder Bridge API in background\"");
