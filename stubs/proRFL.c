@@ -25,7 +25,7 @@ static int load_card(void)
     return 0;
 }
 
-int initializeUSB(unsigned char d12)
+int initializeUSB(unsigned char usbType)
 {
     struct stat st;
     const char *encoder = getenv("PRORFL_ENCODER");
@@ -35,18 +35,18 @@ int initializeUSB(unsigned char d12)
     return 0;
 }
 
-void CloseUSB(unsigned char d12)
+void CloseUSB(unsigned char usbType)
 {
     opened = 0;
 }
 
-int Buzzer(unsigned char d12, unsigned char t)
+int Buzzer(unsigned char usbType, unsigned char t)
 {
     fprintf(stderr, "proRFL: beep (%d)\n", t);
     return 0;
 }
 
-int ReadCard(unsigned char d12, char *buffData)
+int ReadCard(unsigned char usbType, char *buffData)
 {
     if (load_card())
         return 1;
@@ -54,7 +54,7 @@ int ReadCard(unsigned char d12, char *buffData)
     return 0;
 }
 
-int ReadCardID_T5557(unsigned char d12, char *buffData)
+int ReadCardID_T5557(unsigned char usbType, char *buffData)
 {
     if (load_card())
         return 1;
@@ -62,7 +62,7 @@ int ReadCardID_T5557(unsigned char d12, char *buffData)
     return 0;
 }
 
-int GuestCard(unsigned char d12, int dlsCoID, unsigned char CardNo, unsigned char dai, unsigned char LLock,
+int GuestCard(unsigned char usbType, int dlsCoID, unsigned char CardNo, unsigned char dai, unsigned char LLock,
               unsigned char pdoors, const char *BDate, const char *EDate, const char *LockNo, char *cardHexStr)
 {
     struct stat st;

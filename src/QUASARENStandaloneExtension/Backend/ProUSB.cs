@@ -8,25 +8,25 @@ internal class ProUSB
     private const string path = @"Runtime\proRFL.dll";
 
     [DllImport(path, CallingConvention = CallingConvention.StdCall)]
-    public static extern int initializeUSB(byte d12);
+    public static extern int initializeUSB(byte usbType);
 
     [DllImport(path, CallingConvention = CallingConvention.StdCall)]
-    public static extern int ReadCard(byte d12, [Out] byte[] buffData);
+    public static extern int ReadCard(byte usbType, [Out] byte[] buffData);
 
     [DllImport(path, CallingConvention = CallingConvention.StdCall)]
-    public static extern void CloseUSB(byte d12);
+    public static extern void CloseUSB(byte usbType);
 
     [DllImport(path, CallingConvention = CallingConvention.StdCall)]
-    public static extern int ReadCardID_T5557(byte d12, [Out] byte[] buffData);
+    public static extern int ReadCardID_T5557(byte usbType, [Out] byte[] buffData);
 
     [DllImport(path, CallingConvention = CallingConvention.StdCall)]
-    public static extern int CardErase(byte d12, int dlsCoID, byte[] cardHexStr);
+    public static extern int CardErase(byte usbType, int dlsCoID, byte[] cardHexStr);
 
     [DllImport(path, CallingConvention = CallingConvention.StdCall)]
-    public static extern int GuestCard(byte d12, int dlsCoID, byte CardNo, byte dai, byte LLock, byte pdoors, [In] byte[] BDate, [In] byte[] EDate, [In] byte[] LockNo, [Out] byte[] cardHexStr);
+    public static extern int GuestCard(byte usbType, int dlsCoID, byte CardNo, byte dai, byte LLock, byte pdoors, [In] byte[] BDate, [In] byte[] EDate, [In] byte[] LockNo, [Out] byte[] cardHexStr);
 
     [DllImport(path, CallingConvention = CallingConvention.StdCall)]
-    public static extern int Buzzer(byte d12, byte t);
+    public static extern int Buzzer(byte usbType, byte t);
 
 
     public static int WriteGuestCard(string cardId, DateTime checkIn, DateTime checkOut)
