@@ -1,6 +1,5 @@
 using System.Runtime.InteropServices;
 using System.Text;
-using static ProUSB;
 
 internal class ProUSB
 {
@@ -40,19 +39,19 @@ internal class ProUSB
             return -6;
         }
 
-        int t = initializeUSB(USB_TYPE);
-        if (t != 0)
+        int initStatus = initializeUSB(USB_TYPE);
+        if (initStatus != 0)
         {
             Console.WriteLine("Failed to initialize, Encoder not connected");
             return -1;
         }
 
 
-        int CardDetectStatus = CheckifCardisPlaced();
-        if (CardDetectStatus != 0)
+        int cardDetectStatus = CheckIfCardIsPlaced();
+        if (cardDetectStatus != 0)
         {
             CloseUSB(USB_TYPE);
-            return CardDetectStatus;
+            return cardDetectStatus;
         }
 
         var detectedID = ReadCardID();
@@ -101,18 +100,18 @@ internal class ProUSB
     public static string AssignRoomToCard()
     {
         string cardID = "";
-        int t = initializeUSB(USB_TYPE);
-        if (t != 0)
+        int initStatus = initializeUSB(USB_TYPE);
+        if (initStatus != 0)
         {
             Console.WriteLine("Failed to initialize, Encoder not connected");
             return "-1";
         }
 
-        int CardDetectStatus = CheckifCardisPlaced();
-        if (CardDetectStatus != 0)
+        int cardDetectStatus = CheckIfCardIsPlaced();
+        if (cardDetectStatus != 0)
         {
             CloseUSB(USB_TYPE);
-            return CardDetectStatus.ToString();
+            return cardDetectStatus.ToString();
         }
 
         try
@@ -123,12 +122,10 @@ internal class ProUSB
             byte dai = 0;
             byte lLock = 1;
             byte pdoors = 1;
-            DateTime yesterday = DateTime.Now;
-            yesterday = yesterday.AddDays(-365);
-            byte[] bDate = FixedBytes(yesterday.ToString("yyMMddHHmm"), 10);
-            yesterday = DateTime.Now;
-            yesterday = yesterday.AddDays(-365);
-            byte[] eDate = FixedBytes(yesterday.ToString("yyMMddHHmm"), 10);
+            DateTime yearAgo = DateTime.Now.AddDays(-365);
+            byte[] bDate = FixedBytes(yearAgo.ToString("yyMMddHHmm"), 10);
+            yearAgo = DateTime.Now.AddDays(-365);
+            byte[] eDate = FixedBytes(yearAgo.ToString("yyMMddHHmm"), 10);
             byte[] lockNo = FixedBytes("01020399", 8);
             byte[] cardHex = new byte[64];
 
@@ -156,12 +153,12 @@ internal class ProUSB
         return cardID;
     }
 
-    private static int CheckifCardisPlaced()
+    private static int CheckIfCardIsPlaced()
     {
 
         // Check if card is present
         byte[] cardData = new byte[1024];
-        int result_ = ReadCard(USB_TYPE, cardData);
+        ReadCard(USB_TYPE, cardData);
 
         // Decode card data as string (ASCII-coded HEX)
         string asciiCode = Encoding.ASCII.GetString(cardData).Trim('\0');
@@ -186,8 +183,7 @@ internal class ProUSB
         if (result == 0)
         {
             // Decode as ASCII (card data is HEX in ASCII)
-            string cardID = Encoding.ASCII.GetString(buffData).TrimEnd('\0');
-            return cardID;
+            return Encoding.ASCII.GetString(buffData).TrimEnd('\0');
         }
         else
         {
