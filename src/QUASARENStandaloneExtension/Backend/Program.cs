@@ -97,15 +97,15 @@ public class Program
             try
             {
                 if (string.IsNullOrEmpty(authToken))
-                    await HelperFunctionCloudFlared.StartCloudflaredAsync(5050, passcode);
+                    await HelperFunctionCloudFlared.StartCloudflaredAsync(port, passcode);
                 else
-                    await HelperFunctions.StartNgrokAsync(5050, authToken, passcode);
+                    await HelperFunctions.StartNgrokAsync(port, authToken, passcode);
             }
             catch (Exception ex)
             {
                 if (ex.Message.Contains("address already in use."))
                 {
-                    await HelperFunctions.StartNgrokWithDeleteAsync(5050, authToken, passcode);
+                    await HelperFunctions.StartNgrokWithDeleteAsync(port, authToken, passcode);
                 }
                 Console.WriteLine(ex.ToString());
                 Console.WriteLine(ex);
@@ -156,7 +156,7 @@ public class Program
 
     internal static void StartService()
     {
-        // 5. Path to your compiled .exe or DLL
+        // Path to your compiled .exe or DLL
         string exePath = Environment.ProcessPath
                  ?? Process.GetCurrentProcess().MainModule?.FileName
                  ?? Path.Combine(AppContext.BaseDirectory, "UsbEncoderBridge.exe");
@@ -167,7 +167,7 @@ public class Program
         var checkPsi = new ProcessStartInfo
         {
             FileName = "sc.exe",
-            Arguments = $"query {"UsbEncoderBridge"}",
+            Arguments = "query UsbEncoderBridge",
             RedirectStandardOutput = true,
             RedirectStandardError = true,
             UseShellExecute = false,
@@ -184,11 +184,11 @@ public class Program
             {
                 Console.WriteLine("Service does not exist. Creating service...");
 
-                // 3. Create/install service
-                RunSc($"create {"UsbEncoderBridge"} binPath= \"{exePath}\" start= auto");
+                // Create/install service
+                RunSc($"create UsbEncoderBridge binPath= \"{exePath}\" start= auto");
 
-                // 4. Set service description
-                RunSc($"description {"UsbEncoderBridge"} \"Runs Usb Encoder Bridge API in background\"");
+                // Set service description
+                RunSc("description UsbEncoderBridge \"Runs Usb Encoder Bridge API in background\"");
 
                 Console.WriteLine("Service created successfully.");
             }
@@ -198,8 +198,8 @@ public class Program
             }
 
 
-            // 6. Start service
-            RunSc($"start {"UsbEncoderBridge"}");
+            // Start service
+            RunSc("start UsbEncoderBridge");
 
             Console.WriteLine("Service started.");
         }
